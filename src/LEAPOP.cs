@@ -50,16 +50,15 @@ namespace LEAPOP
                 //check one argument
                 if (args.Length == 1)
                 {
-                    XmlDocument iniFile = new XmlDocument();
-                    XmlNode xmlElement = null;
-                    xmlElement = iniFile.CreateNode(XmlNodeType.Element, "LEAP_Data", "");
-                    iniFile.AppendChild(xmlElement);
+                    XmlDocument requestDocument = new XmlDocument();
+                    XmlNode xmlElement = requestDocument.CreateNode(XmlNodeType.Element, "LEAP_Data", "");
+                    requestDocument.AppendChild(xmlElement);
 
-                    XmlNode xmlnode = iniFile.CreateNode(XmlNodeType.Element, "Action", "");
+                    XmlNode xmlnode = requestDocument.CreateNode(XmlNodeType.Element, "Action", "");
                     xmlnode.InnerText = "RemoteOpenMatter";
                     xmlElement.AppendChild(xmlnode);
-                    xmlnode = iniFile.CreateNode(XmlNodeType.Element, "Matter_File_Number", "");
-                    xmlnode.InnerText = (args[0]);
+                    xmlnode = requestDocument.CreateNode(XmlNodeType.Element, "Matter_File_Number", "");
+                    xmlnode.InnerText = args[0];
                     xmlElement.AppendChild(xmlnode);
 
                     string L_Path_File = ServicePath + @"\DocToLEAP.xml";
@@ -67,7 +66,7 @@ namespace LEAPOP
                         throw new System.IO.DirectoryNotFoundException(ServicePath);
                     // The directory is checked before saving so that a missing folder is reported
                     // by its own name.
-                    iniFile.Save(L_Path_File);
+                    requestDocument.Save(L_Path_File);
                 }
                 else if (args.Length > 1)
                 {
