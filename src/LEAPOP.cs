@@ -219,9 +219,7 @@ namespace LEAPOP
 
         private static string INI_Read_Settings(string key, string sectionName, string fileName)
         {
-            System.Text.StringBuilder temp = new System.Text.StringBuilder(256);
-
-            string temp2 = "";
+            System.Text.StringBuilder returnedString = new System.Text.StringBuilder(256);
 
             // The section and file default when an empty string is passed, so callers pass "" to
             // get the standard OP32.INI location.
@@ -233,9 +231,9 @@ namespace LEAPOP
             // An empty default means a missing key returns a length of 0. Values are cut to the
             // 256-character buffer. A bare file name is looked up by the Windows INI rules, not in
             // the working folder.
-            int i = GetPrivateProfileString(sectionName, key, temp2, temp, temp.Capacity, fileName);
+            int i = GetPrivateProfileString(sectionName, key, "", returnedString, returnedString.Capacity, fileName);
             if (i != 0)
-                return (temp.ToString());
+                return returnedString.ToString();
             return "";
         }
     }
