@@ -157,13 +157,13 @@ namespace LEAPOP
                     strAppName = strAppName.ToLower();
                     strAppName = strAppName.Replace(".exe", "");
                 }
-                System.Diagnostics.Process[] p = System.Diagnostics.Process.GetProcesses();
-                foreach (System.Diagnostics.Process pp in p)
+                System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcesses();
+                foreach (System.Diagnostics.Process process in processes)
                 {
                     // This compares against the file name with ".exe" removed, because ProcessName
                     // has no extension. For example, "LEAP Documents 2003 Client.exe" becomes
                     // "leap documents 2003 client".
-                    if (pp.ProcessName.ToLower() == strAppName)
+                    if (process.ProcessName.ToLower() == strAppName)
                         boolreturnValue = true;
                 }
                 return boolreturnValue;
