@@ -70,11 +70,10 @@ namespace LEAPOP
                 }
                 else if (args.Length > 1)
                 {
-                    string L_Path_File;
                     // An empty section and file name make INI_Read_Settings use its defaults. If
                     // either key is missing, the path degrades to a bare name or a lone backslash,
                     // and the File.Exists check below then fails.
-                    L_Path_File = INI_Read_Settings("Progs_Path", "", "") + @"\" + INI_Read_Settings("LEAP_OP_PROGRAM", "", "");
+                    string L_Path_File = INI_Read_Settings("Progs_Path", "", "") + @"\" + INI_Read_Settings("LEAP_OP_PROGRAM", "", "");
                    
                     //check reference exists
                     if (!File.Exists(L_Path_File))
