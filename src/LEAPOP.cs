@@ -108,9 +108,7 @@ namespace LEAPOP
             {
                 try  
                 {
-                    #pragma warning disable 612,618
                     Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\LEAP Legal Software\");
-                    #pragma warning restore 612,618
                     string leapTempFolder = (string)key.GetValue("TempFilePath");
                     // The request file goes into the ME subfolder of the temp path read from the
                     // registry. A missing key or value makes the next lines throw, and Main
