@@ -22,10 +22,15 @@ public class LinkTests : IDisposable
         env["LEAPOP_HOST"] = host;
     }
 
+    // Waits until each stand-in is gone, so that none ends while the next test's program lists
+    // the running processes (see Link).
     public void Dispose()
     {
         foreach (var standIn in Process.GetProcessesByName(docs + ".exe"))
+        {
             standIn.Kill();
+            standIn.WaitForExit(1000);
+        }
         Directory.Delete(host, true);
     }
 
@@ -47,7 +52,9 @@ public class LinkTests : IDisposable
     }
 
     // Runs stubs/run ARGS, pressing OK on each message box; returns the output (the stand-ins'
-    // lines) and the number of boxes shown. Fails when the program has not ended in time.
+    // lines) and the number of boxes shown. Fails when the program has not ended in time. One
+    // xdotool waits for each box, so that no helper ends while the program lists the running
+    // processes: a process that ends meanwhile makes that list throw.
     (string Output, int Boxes) Link(params string[] args)
     {
         var start = new ProcessStartInfo(Path.Combine(Stubs, "run"), args) { RedirectStandardOutput = true };
@@ -56,13 +63,19 @@ public class LinkTests : IDisposable
         using var link = Process.Start(start)!;
         var output = link.StandardOutput.ReadToEndAsync();
         var boxes = new HashSet<string>();
+        var deadline = DateTime.Now.AddSeconds(60);
         try
         {
-            var deadline = DateTime.Now.AddSeconds(60);
-            while (!link.WaitForExit(300))
+            while (!link.HasExited)
             {
-                Assert.True(DateTime.Now < deadline, "the link program has not ended");
-                foreach (var box in Run("xdotool", "search", "--onlyvisible", "--name", "LEAPOP Link").Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                var wait = new ProcessStartInfo("xdotool", ["search", "--sync", "--onlyvisible", "--name", "LEAPOP Link"]) { RedirectStandardOutput = true };
+                using var search = Process.Start(wait)!;
+                var found = search.StandardOutput.ReadToEndAsync();
+                while (!search.WaitForExit(100) && !link.HasExited)
+                    Assert.True(DateTime.Now < deadline, "the link program has not ended");
+                if (!search.HasExited)
+                    search.Kill();
+                foreach (var box in found.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries))
                 {
                     Run("xdotool", "windowfocus", "--sync", box, "key", "Return");
                     boxes.Add(box);
